@@ -195,7 +195,7 @@ namespace solvonix
                 mail.IsBodyHtml = true;
                 mail.Body = body;
 
-                using (SmtpClient smt = new SmtpClient("smtp.gmail.com", 587))
+                using (SmtpClient smt = new SmtpClient())
                 {
                     smt.DeliveryMethod = SmtpDeliveryMethod.Network;
                     smt.UseDefaultCredentials = false;
@@ -382,7 +382,7 @@ namespace solvonix
                         if (!isPos)
                             updatedString = updatedString + item["price"].ToString().PadLeft(printRightpad);
                         if (item["quantity"].ToObject<int>() > 1 && !isPos)
-                            updatedString = updatedString + "@ " + item["oprice"].ToString();
+                            updatedString = updatedString + "\n" + "@ " + item["oprice"].ToString();
                     }
                     return updatedString;
 
@@ -674,6 +674,37 @@ namespace solvonix
             }
 
             return result;
+        }
+
+        public bool PrintReceipts(string val, string printerName, string printerType, bool isAdmin)
+        {
+            JObject order = JsonConvert.DeserializeObject<JObject>(val);
+            return printString(printerName, GetOrderReceipt(order, printerType));
+        }
+
+        public bool PrintKitchen(string val, string printerName, string printerType)
+        {
+            JObject order = JsonConvert.DeserializeObject<JObject>(val);
+            return printString(printerName, GetOrderReceipt(order, printerType));
+        }
+
+        public bool PrintKitchenOrders(string val, string printerName, string printerType)
+        {
+            JObject order = JsonConvert.DeserializeObject<JObject>(val);
+            GetOrderReceipt(order, printerType, DateTime.Now.ToString("hh:mm tt") + "\n", printerName);
+            return isPrinterOnline(printerName);
+        }
+
+        public bool PrintSalesReport(string val)
+        {
+            JObject report = JsonConvert.DeserializeObject<JObject>(val);
+            string result = escClear() + RawPrinterHelper.escCenter + RawPrinterHelper.escBigCharOn + report["title"].ToString() + "\n" + escClear() + "\n";
+            foreach (JToken item in report["items"])
+            {
+                string line = wrapText(item["name"].ToString(), item["price"].ToString(), printSize);
+                result += line.EndsWith("\n") ? line : line + "\n";
+            }
+            return printString(report["printerName"].ToString(), result);
         }
 
         private bool printString(string PrinterName, string str) {
@@ -1400,6 +1431,36 @@ _form.setSelforderSize(receiptSize);
                 }
             }
 
+            public void printLabel(string val, string printerName, string printerType, string brand, int copies)
+            {
+                JObject order = JsonConvert.DeserializeObject<JObject>(val);
+                JToken items = order["items"];
+                int total = items.Sum(item => item["quantity"].ToObject<int>());
+                bool isLong = _form.receiptFontSize == "long";
+                string time = DateTime.Now.ToString("hh:mm tt");
+                int count = 0;
+                foreach (JToken item in items)
+                {
+                    string modifier = string.Join(", ", item["optionset"].Where(set => set.ToString() != "")
+                        .SelectMany(set => set["options"]).Select(option => option["name"] + " x" + option["quantity"]));
+                    if (modifier == "") modifier = null;
+                    for (int unit = 0; unit < item["quantity"].ToObject<int>(); unit++)
+                    {
+                        count++;
+                        string itemCount = count + "/" + total;
+                        if (brand == "BROTHER")
+                            _form.printLabel(isLong, printerName, copies, modifier, time, order["orderType"]?.ToString(), itemCount, order["orderNumber"]?.ToString(), item["name"].ToString());
+                        else
+                            _form.printLabelNormal(isLong, printerName, copies, modifier, time, order["orderType"]?.ToString(), itemCount, order["orderNumber"]?.ToString(), item["name"].ToString());
+                    }
+                }
+            }
+
+            public string batchClose(string registerNo, string ipAddress, string portNo, string printerName, string batchLimit, bool multiPrinters)
+            {
+                return _form.processBatchClose(registerNo, ipAddress, portNo, printerName, batchLimit, multiPrinters);
+            }
+
             public void printKitchenOrders(string val, string printerName, string brand, string kitchenSize = "big")
             {
                 _form.setPrintSize(brand);
@@ -1437,7 +1498,7 @@ _form.setSelforderSize(receiptSize);
 
             public String readFile(string filename)
             {
-                return System.IO.File.ReadAllText(" "+filename);
+                return System.IO.File.ReadAllText(filename);
 
             }
             public void printReport(string val,string brand)

@@ -1,0 +1,41 @@
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace solvonix
+{
+    /// <summary>
+    /// The "please wait" window shown while the card terminal works.
+    /// </summary>
+    public class WaitForm : Form
+    {
+        public Label Info0;
+
+        public WaitForm()
+        {
+            Info0 = new Label();
+            Info0.Dock = DockStyle.Fill;
+            Info0.TextAlign = ContentAlignment.MiddleCenter;
+            Info0.Font = new Font(FontFamily.GenericSansSerif, 14F);
+            Info0.Text = "Please Wait";
+            Controls.Add(Info0);
+            ClientSize = new Size(420, 120);
+            ControlBox = false;
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            ShowInTaskbar = false;
+            StartPosition = FormStartPosition.CenterScreen;
+            TopMost = true;
+            Text = "Please Wait";
+        }
+
+        // Shown on a thread of its own: showing or hiding it from another thread is done on that thread.
+        protected override void SetVisibleCore(bool value)
+        {
+            if (IsHandleCreated && InvokeRequired)
+            {
+                Invoke(new MethodInvoker(delegate { SetVisibleCore(value); }));
+                return;
+            }
+            base.SetVisibleCore(value);
+        }
+    }
+}

@@ -1,0 +1,51 @@
+// Stand-in for the Windows print system's System.Printing, which Mono lacks: a printer named NAME is
+// installed when the file printers/NAME exists in the working folder, and what is printed on it is
+// appended to that file (stubs/winspool, stubs/bpac).
+using System.IO;
+
+namespace System.Printing
+{
+    public class LocalPrintServer
+    {
+        public PrintQueue GetPrintQueue(string printQueueName)
+        {
+            string path = Path.Combine("printers", printQueueName);
+            if (!File.Exists(path))
+            {
+                throw new InvalidOperationException("The printer " + printQueueName + " is not installed.");
+            }
+            return new PrintQueue(path);
+        }
+    }
+
+    public class PrintQueue
+    {
+        private readonly string path;
+
+        internal PrintQueue(string path)
+        {
+            this.path = path;
+        }
+
+        public bool IsOffline => !File.Exists(path);
+
+        // Busy while another writer holds the printer's file.
+        public bool IsBusy
+        {
+            get
+            {
+                try
+                {
+                    using (File.Open(path, FileMode.Open, FileAccess.Write, FileShare.None))
+                    {
+                        return false;
+                    }
+                }
+                catch (IOException)
+                {
+                    return true;
+                }
+            }
+        }
+    }
+}
