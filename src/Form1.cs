@@ -684,8 +684,7 @@ namespace solvonix
 
         public bool PrintKitchen(string val, string printerName, string printerType)
         {
-            JObject order = JsonConvert.DeserializeObject<JObject>(val);
-            return printString(printerName, GetOrderReceipt(order, printerType));
+            return PrintReceipts(val, printerName, printerType, false);
         }
 
         public bool PrintKitchenOrders(string val, string printerName, string printerType)
@@ -1121,25 +1120,7 @@ namespace solvonix
                         string AuthCode = prs.AuthCode;
                         if (ResultCode == "000000")
                         {
-                            CCResult = new CreditcardResult();
-                            CCResult.CardType = prs.CardType;
-                            CCResult.Last4Digit = prs.BogusAccountNum;
-                            CCResult.ExpDate = "";
-                            CCResult.NanmeOnCard = "";
-                            CCResult.AuthCode = prs.AuthCode;
-                            CCResult.RefNo = prs.RefNum;
-                            CCResult.TransactionDate = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString();
-                            CCResult.Amount = String.Format("{0:0.00}", (Convert.ToDecimal(prs.ApprovedAmount) * -0.01M));
-                            CCResult.Message = prs.Message;
-                            CCResult.PLEntry = "";
-                            CCResult.AID = "";
-                            CCResult.TC = "";
-                            CCResult.TVR = "";
-                            CCResult.TSI = "";
-                            CCResult.ATC = "";
-                            CCResult.ResultCode = ResultCode;
-                            CCResult.ResultText = prs.ResultTxt;
-                            CCResult.ResponseCode = 1;
+                            CCResult = approvedResult(prs, -0.01M);
 
                             return true;
                         }
@@ -1161,6 +1142,31 @@ namespace solvonix
             }
 
             return false;
+        }
+
+        // The result of an approved transaction: amountRate turns the approved cents into dollars (negative for a refund).
+        public static CreditcardResult approvedResult(PaymentResponse prs, decimal amountRate)
+        {
+            CreditcardResult CCResult = new CreditcardResult();
+            CCResult.CardType = prs.CardType;
+            CCResult.Last4Digit = prs.BogusAccountNum;
+            CCResult.ExpDate = "";
+            CCResult.NanmeOnCard = "";
+            CCResult.AuthCode = prs.AuthCode;
+            CCResult.RefNo = prs.RefNum;
+            CCResult.TransactionDate = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString();
+            CCResult.Amount = String.Format("{0:0.00}", (Convert.ToDecimal(prs.ApprovedAmount) * amountRate));
+            CCResult.Message = prs.Message;
+            CCResult.PLEntry = "";
+            CCResult.AID = "";
+            CCResult.TC = "";
+            CCResult.TVR = "";
+            CCResult.TSI = "";
+            CCResult.ATC = "";
+            CCResult.ResultCode = prs.ResultCode;
+            CCResult.ResultText = prs.ResultTxt;
+            CCResult.ResponseCode = 1;
+            return CCResult;
         }
 
         private string processBatchClose(string registerNo, string parIPAddress, string parPortNo, string parPrinterName, string batchLimit, bool multiPrinters)
@@ -1438,6 +1444,8 @@ _form.setSelforderSize(receiptSize);
                 int total = items.Sum(item => item["quantity"].ToObject<int>());
                 bool isLong = _form.receiptFontSize == "long";
                 string time = DateTime.Now.ToString("hh:mm tt");
+                string orderType = order["orderType"]?.ToString();
+                string orderNo = order["orderNumber"]?.ToString();
                 int count = 0;
                 foreach (JToken item in items)
                 {
@@ -1449,9 +1457,9 @@ _form.setSelforderSize(receiptSize);
                         count++;
                         string itemCount = count + "/" + total;
                         if (brand == "BROTHER")
-                            _form.printLabel(isLong, printerName, copies, modifier, time, order["orderType"]?.ToString(), itemCount, order["orderNumber"]?.ToString(), item["name"].ToString());
+                            _form.printLabel(isLong, printerName, copies, modifier, time, orderType, itemCount, orderNo, item["name"].ToString());
                         else
-                            _form.printLabelNormal(isLong, printerName, copies, modifier, time, order["orderType"]?.ToString(), itemCount, order["orderNumber"]?.ToString(), item["name"].ToString());
+                            _form.printLabelNormal(isLong, printerName, copies, modifier, time, orderType, itemCount, orderNo, item["name"].ToString());
                     }
                 }
             }

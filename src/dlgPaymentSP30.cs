@@ -9,30 +9,24 @@ namespace solvonix
     /// Shows the total and runs a card sale on the terminal at IPAddress:PortNo; closes by itself, with
     /// the terminal's answer in CCResult: DialogResult OK when approved, Cancel when not.
     /// </summary>
-    public class dlgPaymentSP30 : Form
+    public class dlgPaymentSP30 : WaitForm
     {
         public string Total;
         public string IPAddress;
         public string PortNo;
         public int paymentTimeout = 80;
         public CreditcardResult CCResult;
-        private Label lblMessage;
 
         public dlgPaymentSP30()
         {
-            lblMessage = new Label();
-            lblMessage.Dock = DockStyle.Fill;
-            lblMessage.TextAlign = ContentAlignment.MiddleCenter;
-            lblMessage.Font = new Font(FontFamily.GenericSansSerif, 16F);
-            Controls.Add(lblMessage);
             ClientSize = new Size(480, 200);
-            ControlBox = false;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            ShowInTaskbar = false;
             Text = "Card Payment";
         }
 
         protected virtual string Prompt => "Total: $" + Total + "\nPlease insert, tap or swipe your card";
+
+        // Turns the approved cents into the dollars of CCResult.Amount.
+        protected virtual decimal AmountRate => 0.01M;
 
         protected virtual PaymentRequest MakeRequest()
         {
@@ -46,7 +40,6 @@ namespace solvonix
 
         protected virtual void Approved(PaymentResponse prs)
         {
-            CCResult.Amount = String.Format("{0:0.00}", Convert.ToDecimal(prs.ApprovedAmount) * 0.01M);
             CCResult.partialPaymentAmount = Convert.ToDecimal(prs.ApprovedAmount) < Convert.ToDecimal(Cents(Total)) ? CCResult.Amount : "";
         }
 
@@ -58,7 +51,7 @@ namespace solvonix
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            lblMessage.Text = Prompt;
+            Info0.Text = Prompt;
             Refresh();
             DialogResult = Process() ? DialogResult.OK : DialogResult.Cancel;
         }
@@ -66,7 +59,6 @@ namespace solvonix
         private bool Process()
         {
             CCResult = new CreditcardResult();
-            CCResult.ResponseCode = 0;
             CCResult.partialPaymentAmount = "";
             try
             {
@@ -79,36 +71,24 @@ namespace solvonix
                 poslink.CommSetting = cs;
                 PaymentRequest req = MakeRequest();
                 poslink.PaymentRequest = req;
-                CCResult.EDCType = req.TenderType == req.ParseTenderType("DEBIT") ? "DEBIT" : "CREDIT";
+                string edcType = req.TenderType == req.ParseTenderType("DEBIT") ? "DEBIT" : "CREDIT";
+                CCResult.EDCType = edcType;
 
                 ProcessTransResult ptr = poslink.ProcessTrans();
-                PaymentResponse prs = poslink.PaymentResponse;
                 if (ptr.Code != ProcessTransResultCode.OK)
                 {
                     CCResult.ResultText = ptr.Code == ProcessTransResultCode.TimeOut ? "Action Timeout." : ptr.Msg;
                     return false;
                 }
-                CCResult.ResultCode = prs.ResultCode;
-                CCResult.ResultText = prs.ResultTxt;
+                PaymentResponse prs = poslink.PaymentResponse;
                 if (prs.ResultCode != "000000")
                 {
+                    CCResult.ResultCode = prs.ResultCode;
+                    CCResult.ResultText = prs.ResultTxt;
                     return false;
                 }
-                CCResult.CardType = prs.CardType;
-                CCResult.Last4Digit = prs.BogusAccountNum;
-                CCResult.ExpDate = "";
-                CCResult.NanmeOnCard = "";
-                CCResult.AuthCode = prs.AuthCode;
-                CCResult.RefNo = prs.RefNum;
-                CCResult.TransactionDate = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString();
-                CCResult.Message = prs.Message;
-                CCResult.PLEntry = "";
-                CCResult.AID = "";
-                CCResult.TC = "";
-                CCResult.TVR = "";
-                CCResult.TSI = "";
-                CCResult.ATC = "";
-                CCResult.ResponseCode = 1;
+                CCResult = Form1.approvedResult(prs, AmountRate);
+                CCResult.EDCType = edcType;
                 Approved(prs);
                 return true;
             }

@@ -1,4 +1,3 @@
-using System;
 using POSLink;
 
 namespace solvonix
@@ -21,6 +20,8 @@ namespace solvonix
 
         protected override string Prompt => (Type == 1 ? "Voiding" : "Refunding") + " $" + Total + "\nPlease Wait";
 
+        protected override decimal AmountRate => -0.01M;
+
         protected override PaymentRequest MakeRequest()
         {
             PaymentRequest req = new PaymentRequest();
@@ -34,7 +35,6 @@ namespace solvonix
 
         protected override void Approved(PaymentResponse prs)
         {
-            CCResult.Amount = String.Format("{0:0.00}", Convert.ToDecimal(prs.ApprovedAmount) * -0.01M);
         }
     }
 }

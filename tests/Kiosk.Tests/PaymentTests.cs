@@ -63,16 +63,19 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void VoidsAnApprovedPaymentOnce()
+        public void VoidsAnApprovedPaymentOnceAndRefundsAnAmount()
         {
             string refNo = (string)Pay("12.50", false)["RefNo"];
 
             JObject voided = JObject.Parse(page.voidTransaction(1, "CREDIT", refNo, "12.50", Terminal, Port));
             JObject again = JObject.Parse(page.voidTransaction(1, "CREDIT", refNo, "12.50", Terminal, Port));
+            JObject refund = JObject.Parse(page.voidTransaction(2, "", "", "3.00", Terminal, Port));
 
             Assert.Equal(1, (int)voided["ResponseCode"]);
             Assert.Equal("-12.50", (string)voided["Amount"]);
             Assert.Equal(0, (int)again["ResponseCode"]);
+            Assert.Equal(1, (int)refund["ResponseCode"]);
+            Assert.Equal("-3.00", (string)refund["Amount"]);
         }
 
         [Fact]
