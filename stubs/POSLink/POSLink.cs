@@ -104,6 +104,8 @@ namespace POSLink
     {
         private const string Approved = "000000";
         private const string Declined = "000100";
+        // The card that the terminal reads.
+        private const string CardType = "VISA";
         private const string CardNumber = "4111111111111111";
 
         private class Sale
@@ -201,7 +203,7 @@ namespace POSLink
                 Message = "APPROVED",
                 RefNum = (++lastRefNum).ToString(),
                 AuthCode = random.Next(1000000).ToString("000000"),
-                CardType = CardNumber[0] == '4' ? "VISA" : CardNumber[0] == '5' ? "MASTERCARD" : "OTHER",
+                CardType = CardType,
                 BogusAccountNum = CardNumber.Substring(CardNumber.Length - 4),
                 RequestedAmount = requested.ToString(),
                 ApprovedAmount = approved.ToString(),

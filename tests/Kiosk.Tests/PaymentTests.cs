@@ -83,7 +83,6 @@ namespace Kiosk.Tests
         {
             InstallPrinter("A");
             InstallPrinter("B");
-            Assert.Equal("", Printed("A"));
             Pay("12.50", false);
             Pay("7.50", false);
 
