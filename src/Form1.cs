@@ -163,11 +163,13 @@ namespace solvonix
         {
             try
             {
-                System.Printing.LocalPrintServer printServer = new System.Printing.LocalPrintServer();
-                System.Printing.PrintQueue printQueue = printServer.GetPrintQueue(printerName);
-                bool isUnAvailble = printQueue.IsOffline;
-                bool isBusy = printQueue.IsBusy;
-                return (isUnAvailble) ? false : true;
+                using (System.Printing.LocalPrintServer printServer = new System.Printing.LocalPrintServer())
+                using (System.Printing.PrintQueue printQueue = printServer.GetPrintQueue(printerName))
+                {
+                    bool isUnAvailble = printQueue.IsOffline;
+                    bool isBusy = printQueue.IsBusy;
+                    return (isUnAvailble) ? false : true;
+                }
 
             }
             catch (Exception ex)
@@ -760,7 +762,7 @@ namespace solvonix
             bpac.Document doc = new bpac.DocumentClass();
             bpac.Document docLong = new bpac.DocumentClass();
 
-            if (doc.Open(fileName) && docLong.Open(fileNameLong))
+            if (isLong ? docLong.Open(fileNameLong) : doc.Open(fileName))
             {
                 if (isLong)
                 {
@@ -773,6 +775,8 @@ namespace solvonix
                     docLong.SetPrinter(printer, true);
                     docLong.StartPrint("", bpac.PrintOptionConstants.bpoDefault);
                     docLong.PrintOut(copies, bpac.PrintOptionConstants.bpoDefault);
+                    docLong.EndPrint();
+                    docLong.Close();
                 }
                 else
                 {
@@ -785,11 +789,9 @@ namespace solvonix
                     doc.SetPrinter(printer, true);
                     doc.StartPrint("", bpac.PrintOptionConstants.bpoDefault);
                     doc.PrintOut(copies, bpac.PrintOptionConstants.bpoDefault);
+                    doc.EndPrint();
+                    doc.Close();
                 }
-                doc.EndPrint();
-                doc.Close();
-                docLong.EndPrint();
-                docLong.Close();
             }
             return isPrinterOnline(printer);
         }
@@ -861,7 +863,7 @@ namespace solvonix
             try
             {
                 string exePath = Directory.GetCurrentDirectory();
-                string filename = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString() + "-Log.txt";
+                string filename = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + "-Log.txt";
                 string filePath = System.IO.Path.Combine(exePath, filename);
                 using (StreamWriter writer = new StreamWriter(filePath, true))
                 {
@@ -1506,6 +1508,7 @@ _form.setSelforderSize(receiptSize);
 
             public String readFile(string filename)
             {
+                if (!isInsideFolder(System.IO.Directory.GetCurrentDirectory(), filename)) return "";
                 return System.IO.File.ReadAllText(filename);
 
             }

@@ -5,8 +5,12 @@ using System.IO;
 
 namespace System.Printing
 {
-    public class LocalPrintServer
+    public class LocalPrintServer : IDisposable
     {
+        public void Dispose()
+        {
+        }
+
         public PrintQueue GetPrintQueue(string printQueueName)
         {
             string path = Path.Combine("printers", printQueueName);
@@ -18,8 +22,12 @@ namespace System.Printing
         }
     }
 
-    public class PrintQueue
+    public class PrintQueue : IDisposable
     {
+        public void Dispose()
+        {
+        }
+
         private readonly string path;
 
         internal PrintQueue(string path)

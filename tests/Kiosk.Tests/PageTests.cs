@@ -81,6 +81,7 @@ namespace Kiosk.Tests
 
             Assert.Equal("x", File.ReadAllText(Path.Combine(folder, "notes.txt")));
             Assert.Equal("x", page.readFile("notes.txt"));
+            Assert.Equal("", page.readFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "xunit.runner.json")));
             Assert.False(File.Exists(Path.Combine(folder, "..", "outside.txt")));
             Assert.Equal("R7", File.ReadAllText(Path.Combine(folder, "globalstorage", "registerId.txt")));
         }
