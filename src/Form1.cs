@@ -53,20 +53,20 @@ namespace solvonix
         public ChromiumWebBrowser chromeBrowser;
         private static volatile int iThreadRunFlag;
         private string serialNo = "";
-        private WaitForm waitform_sample1 = new WaitForm();
+        private WaitForm waitForm = new WaitForm();
 
         public Form1()
         {
-            string xamppWWW = "C:\\wamp64\\www\\";
-            string wwamppWWW = "C:\\wamp\\www\\";
+            string wamp64WWW = "C:\\wamp64\\www\\";
+            string wampWWW = "C:\\wamp\\www\\";
             string requestPath = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
-            if (System.IO.Directory.Exists(wwamppWWW))
+            if (System.IO.Directory.Exists(wampWWW))
             {
-                requestPath = requestPath.Replace(wwamppWWW, "");
+                requestPath = requestPath.Replace(wampWWW, "");
             }
-            else if (System.IO.Directory.Exists(xamppWWW))
+            else if (System.IO.Directory.Exists(wamp64WWW))
             {
-                requestPath = requestPath.Replace(xamppWWW, "");
+                requestPath = requestPath.Replace(wamp64WWW, "");
             }
             else
             {
@@ -134,11 +134,11 @@ namespace solvonix
             scriptManager = new ScriptManager(this);
             Cef.EnableHighDPISupport();
             BrowserSettings settings = new BrowserSettings();
-            CefSettings ceffsettings = new CefSettings();
-            ceffsettings.CachePath = "";
-            ceffsettings.RemoteDebuggingPort = 8088;
+            CefSettings cefSettings = new CefSettings();
+            cefSettings.CachePath = "";
+            cefSettings.RemoteDebuggingPort = 8088;
 
-            Cef.Initialize(ceffsettings);
+            Cef.Initialize(cefSettings);
             string url = IP + "/" + requestMainPath;
             chromeBrowser = new ChromiumWebBrowser(url);
             chromeBrowser.RegisterAsyncJsObject("callbackObj", scriptManager);
@@ -166,9 +166,9 @@ namespace solvonix
                 using (System.Printing.LocalPrintServer printServer = new System.Printing.LocalPrintServer())
                 using (System.Printing.PrintQueue printQueue = printServer.GetPrintQueue(printerName))
                 {
-                    bool isUnAvailble = printQueue.IsOffline;
+                    bool isOffline = printQueue.IsOffline;
                     bool isBusy = printQueue.IsBusy;
-                    return (isUnAvailble) ? false : true;
+                    return (isOffline) ? false : true;
                 }
 
             }
@@ -197,13 +197,13 @@ namespace solvonix
                 mail.IsBodyHtml = true;
                 mail.Body = body;
 
-                using (SmtpClient smt = new SmtpClient())
+                using (SmtpClient smtp = new SmtpClient())
                 {
-                    smt.DeliveryMethod = SmtpDeliveryMethod.Network;
-                    smt.UseDefaultCredentials = false;
-                    smt.Credentials = new NetworkCredential(mail.From.ToString(), password);
-                    smt.EnableSsl = true;
-                    smt.Send(mail);
+                    smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
+                    smtp.UseDefaultCredentials = false;
+                    smtp.Credentials = new NetworkCredential(mail.From.ToString(), password);
+                    smtp.EnableSsl = true;
+                    smtp.Send(mail);
                 }
             }
 
@@ -289,15 +289,15 @@ namespace solvonix
 
         private string fillLine(string str, int len)
         {
-            string updtr = RawPrinterHelper.escNmlText == null ? "" : RawPrinterHelper.escNmlText;
+            string line = RawPrinterHelper.escNmlText == null ? "" : RawPrinterHelper.escNmlText;
             for (int i = 0; i < len; i++)
             {
-                updtr += str;
+                line += str;
             }
 
 
 
-            return updtr;
+            return line;
         }
 
         private string formatItem(JToken item, int len, int quantityOption, string type)
@@ -306,7 +306,7 @@ namespace solvonix
             {
                 if (type == "ksplit") item["oprice"] = item["price"];
                 if (item["name"] == null) item["name"] = "";
-                string modifperType = (type == "split" || type == "ksplit") ? "   " : "";
+                string modifierIndent = (type == "split" || type == "ksplit") ? "   " : "";
 
                 string updatedString = "";
                 if (type == "ksplit" && item["iv"] != null && item["iv"].ToString() == "1") updatedString = RawPrinterHelper.escReverseOn + item["name"].ToString() + RawPrinterHelper.escReverseOff;
@@ -321,21 +321,21 @@ namespace solvonix
                         if (!isPos)
                         {
                             
-					string tpricex = " ";
+					string totalPrice = " ";
                             int leniof = 0;
 					if (item["tprice"].ToString() != "" && type != "split" && type != "ksplit")
 					{
-                                tpricex = ("(" + item["tprice"] + ")").ToString();
+                                totalPrice = ("(" + item["tprice"] + ")").ToString();
                                 leniof = 12;
 							
 					}				 
-                            updatedString = getInsertedString(updatedString, len, tpricex.PadLeft(12),2);
+                            updatedString = getInsertedString(updatedString, len, totalPrice.PadLeft(12),2);
 
                         }
                         if (!isPos && item["tprice"].ToString() != "" && type != "ksplit")
                         {
                             if (quantityOption > 1 || type == "split")
-                                updatedString = updatedString + "\n" + "  " + modifperType + "@ " + item["oprice"].ToString();
+                                updatedString = updatedString + "\n" + "  " + modifierIndent + "@ " + item["oprice"].ToString();
                         }
                     }
                     else
@@ -360,20 +360,20 @@ namespace solvonix
                         updatedString = getPaddedString(updatedString, len);
                         if (!isPos)
                         {
-                            string tpricex = " ";
+                            string totalPrice = " ";
                             int leniof = 0;
                             if (item["tprice"].ToString() != "" && type != "split" && type != "ksplit")
                             {
-                                tpricex = ("(" + item["tprice"] + ")").ToString() ;
+                                totalPrice = ("(" + item["tprice"] + ")").ToString() ;
                                 leniof = 12;
 
                             }
-                            updatedString = getInsertedString(updatedString, len, tpricex.PadLeft(12), 2);
+                            updatedString = getInsertedString(updatedString, len, totalPrice.PadLeft(12), 2);
                         }
                         if (!isPos && item["tprice"].ToString() != "" && type != "ksplit")
                         {
                             if (quantityOption > 1 || type == "split")
-                                updatedString = updatedString + "\n" + "  " + modifperType + "@ " + item["oprice"].ToString();
+                                updatedString = updatedString + "\n" + "  " + modifierIndent + "@ " + item["oprice"].ToString();
                         }
                     }
                     else
@@ -862,9 +862,9 @@ namespace solvonix
         {
             try
             {
-                string exePath = Directory.GetCurrentDirectory();
+                string logFolder = Directory.GetCurrentDirectory();
                 string filename = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + "-Log.txt";
-                string filePath = System.IO.Path.Combine(exePath, filename);
+                string filePath = System.IO.Path.Combine(logFolder, filename);
                 using (StreamWriter writer = new StreamWriter(filePath, true))
                 {
                     writer.Write(DateTime.Now.ToString() + "  ");
@@ -1046,7 +1046,7 @@ namespace solvonix
             {
                 BatchRequest bizReq = new BatchRequest();
                 bizReq.TransType = 1;
-                waitform_sample1.Info0.Text = "POSLink Is Processing, Please Wait";
+                waitForm.lblInfo.Text = "POSLink Is Processing, Please Wait";
                 PosLink poslink = new PosLink();
                 CommSetting cs = new CommSetting();
                 cs.DestPort = PortNo;
@@ -1070,12 +1070,12 @@ namespace solvonix
 
 
                 iThreadRunFlag = 0;
-                System.Threading.ThreadStart thr = new System.Threading.ThreadStart(run);
-                System.Threading.Thread thClass = new System.Threading.Thread(thr);
-                thClass.TrySetApartmentState(System.Threading.ApartmentState.STA);
-                thClass.Start();
+                System.Threading.ThreadStart waitThreadStart = new System.Threading.ThreadStart(showWaitForm);
+                System.Threading.Thread waitThread = new System.Threading.Thread(waitThreadStart);
+                waitThread.TrySetApartmentState(System.Threading.ApartmentState.STA);
+                waitThread.Start();
 
-                while (!thClass.IsAlive)
+                while (!waitThread.IsAlive)
                     ;
                 System.Threading.Thread.Sleep(1);
                 iThreadRunFlag = 0;
@@ -1086,7 +1086,7 @@ namespace solvonix
                 this.Invoke(new MethodInvoker(delegate {
                     try
                     {
-                        waitform_sample1.Hide();
+                        waitForm.Hide();
                     }
                     catch (ObjectDisposedException)
                     {
@@ -1191,12 +1191,12 @@ namespace solvonix
             req.Timestamp = "";
 
             iThreadRunFlag = 0;
-            System.Threading.ThreadStart thr = new System.Threading.ThreadStart(run);
-            System.Threading.Thread thClass = new System.Threading.Thread(thr);
-            thClass.TrySetApartmentState(System.Threading.ApartmentState.STA);
-            thClass.Start();
+            System.Threading.ThreadStart waitThreadStart = new System.Threading.ThreadStart(showWaitForm);
+            System.Threading.Thread waitThread = new System.Threading.Thread(waitThreadStart);
+            waitThread.TrySetApartmentState(System.Threading.ApartmentState.STA);
+            waitThread.Start();
 
-            while (!thClass.IsAlive)
+            while (!waitThread.IsAlive)
                 ;
             System.Threading.Thread.Sleep(1);
             iThreadRunFlag = 0;
@@ -1210,7 +1210,7 @@ namespace solvonix
             this.Invoke(new MethodInvoker(delegate {
                 try
                 {
-                    waitform_sample1.Hide();
+                    waitForm.Hide();
                 }
                 catch (ObjectDisposedException)
                 {
@@ -1221,11 +1221,11 @@ namespace solvonix
             }));
             if (ptr.Code == POSLink.ProcessTransResultCode.OK)
             {
-                BatchResponse bg = poslink.BatchResponse;
-                if (bg != null && bg.ResultCode != null)
+                BatchResponse batchResponse = poslink.BatchResponse;
+                if (batchResponse != null && batchResponse.ResultCode != null)
                 {
-                    result = JsonConvert.SerializeObject(bg);
-                    if (bg.ResultTxt == "NOT FOUND")
+                    result = JsonConvert.SerializeObject(batchResponse);
+                    if (batchResponse.ResultTxt == "NOT FOUND")
                     {
                     }
                     else if (multiPrinters)
@@ -1236,15 +1236,15 @@ namespace solvonix
                         for(int i=0; i<printers.Count(); i++)
                         {
                             string printer = printers[i]["printerName"].ToString();
-                            int totalRecords = Convert.ToInt32(bg.CreditCount) + Convert.ToInt32(bg.DebitCount) + Convert.ToInt32(bg.GiftCount) + Convert.ToInt32(bg.EBTCount);
-                            double total = Convert.ToDouble(bg.CreditAmount) + Convert.ToDouble(bg.DebitAmount) + Convert.ToDouble(bg.GiftAmount) + Convert.ToDouble(bg.EBTAmount);
-                            printBatchClose(registerNo, printer, bg.BatchNum, totalRecords.ToString(), total.ToString());
+                            int totalRecords = Convert.ToInt32(batchResponse.CreditCount) + Convert.ToInt32(batchResponse.DebitCount) + Convert.ToInt32(batchResponse.GiftCount) + Convert.ToInt32(batchResponse.EBTCount);
+                            double total = Convert.ToDouble(batchResponse.CreditAmount) + Convert.ToDouble(batchResponse.DebitAmount) + Convert.ToDouble(batchResponse.GiftAmount) + Convert.ToDouble(batchResponse.EBTAmount);
+                            printBatchClose(registerNo, printer, batchResponse.BatchNum, totalRecords.ToString(), total.ToString());
 
                         }
                     }
                     else
                     {
-                        printBatchClose(registerNo, parPrinterName, bg.BatchNum, bg.CreditCount, bg.CreditAmount);
+                        printBatchClose(registerNo, parPrinterName, batchResponse.BatchNum, batchResponse.CreditCount, batchResponse.CreditAmount);
                     }
                 }
                 else
@@ -1266,18 +1266,18 @@ namespace solvonix
             return result;
         }
 
-        private void run()
+        private void showWaitForm()
         {
             try
             {
                 System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls = false;
                 iThreadRunFlag = 1;
 
-                if (!waitform_sample1.IsDisposed)
+                if (!waitForm.IsDisposed)
                 {
-                    if(!waitform_sample1.Visible)
+                    if(!waitForm.Visible)
                     {
-                        waitform_sample1.ShowDialog();
+                        waitForm.ShowDialog();
                     }
 
                 }
@@ -1301,8 +1301,8 @@ namespace solvonix
                 string result = "";
                 result = RawPrinterHelper.escCenter + RawPrinterHelper.escBigCharOn + "Batch Report \n";
                 result = result + "\n" + station + "\n";
-                string thattime = DateTime.Now.ToString();
-                result = result + RawPrinterHelper.escBigCharOff + "\n" +RawPrinterHelper.escRight + thattime + "\n";
+                string batchTime = DateTime.Now.ToString();
+                result = result + RawPrinterHelper.escBigCharOff + "\n" +RawPrinterHelper.escRight + batchTime + "\n";
 
                 result += RawPrinterHelper.escCenter;
                 result += "  ==========================================   \n";
@@ -1500,9 +1500,9 @@ _form.setSelforderSize(receiptSize);
 
             public void saveRegisterId(string content)
             {
-                string exePath = "globalstorage";
-                System.IO.Directory.CreateDirectory(exePath);
-                _form.saveTxtFile(exePath + "\\registerId.txt", content);
+                string storageFolder = "globalstorage";
+                System.IO.Directory.CreateDirectory(storageFolder);
+                _form.saveTxtFile(storageFolder + "\\registerId.txt", content);
 
             }
 

@@ -8,16 +8,16 @@ namespace solvonix
     /// </summary>
     public class WaitForm : Form
     {
-        public Label Info0;
+        public Label lblInfo;
 
         public WaitForm()
         {
-            Info0 = new Label();
-            Info0.Dock = DockStyle.Fill;
-            Info0.TextAlign = ContentAlignment.MiddleCenter;
-            Info0.Font = new Font(FontFamily.GenericSansSerif, 14F);
-            Info0.Text = "Please Wait";
-            Controls.Add(Info0);
+            lblInfo = new Label();
+            lblInfo.Dock = DockStyle.Fill;
+            lblInfo.TextAlign = ContentAlignment.MiddleCenter;
+            lblInfo.Font = new Font(FontFamily.GenericSansSerif, 14F);
+            lblInfo.Text = "Please Wait";
+            Controls.Add(lblInfo);
             ClientSize = new Size(420, 120);
             ControlBox = false;
             FormBorderStyle = FormBorderStyle.FixedDialog;

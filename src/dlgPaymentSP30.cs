@@ -51,7 +51,7 @@ namespace solvonix
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            Info0.Text = Prompt;
+            lblInfo.Text = Prompt;
             Refresh();
             DialogResult = Process() ? DialogResult.OK : DialogResult.Cancel;
         }

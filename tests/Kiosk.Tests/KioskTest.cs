@@ -37,7 +37,7 @@ namespace Kiosk.Tests
             form.printRightpad = 12;
             form.printLeftpad = 8;
             SetField("serialNo", "");
-            SetField("waitform_sample1", new WaitForm());
+            SetField("waitForm", new WaitForm());
             page = new Form1.ScriptManager(form);
         }
 
