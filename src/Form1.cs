@@ -133,7 +133,6 @@ namespace solvonix
             InitializeComponent();
             scriptManager = new ScriptManager(this);
             Cef.EnableHighDPISupport();
-            BrowserSettings settings = new BrowserSettings();
             CefSettings cefSettings = new CefSettings();
             cefSettings.CachePath = "";
             cefSettings.RemoteDebuggingPort = 8088;
@@ -166,9 +165,7 @@ namespace solvonix
                 using (System.Printing.LocalPrintServer printServer = new System.Printing.LocalPrintServer())
                 using (System.Printing.PrintQueue printQueue = printServer.GetPrintQueue(printerName))
                 {
-                    bool isOffline = printQueue.IsOffline;
-                    bool isBusy = printQueue.IsBusy;
-                    return (isOffline) ? false : true;
+                    return !printQueue.IsOffline;
                 }
 
             }
@@ -209,7 +206,7 @@ namespace solvonix
 
             catch (Exception ex)
             {
-                return ex.Message.ToString();
+                return ex.Message;
             }
 
             return "1";
@@ -322,14 +319,12 @@ namespace solvonix
                         {
                             
 					string totalPrice = " ";
-                            int leniof = 0;
 					if (item["tprice"].ToString() != "" && type != "split" && type != "ksplit")
 					{
-                                totalPrice = ("(" + item["tprice"] + ")").ToString();
-                                leniof = 12;
+                                totalPrice = "(" + item["tprice"] + ")";
 							
 					}				 
-                            updatedString = getInsertedString(updatedString, len, totalPrice.PadLeft(12),2);
+                            updatedString = getInsertedString(updatedString, len, totalPrice.PadLeft(printRightpad),2);
 
                         }
                         if (!isPos && item["tprice"].ToString() != "" && type != "ksplit")
@@ -344,7 +339,7 @@ namespace solvonix
                             updatedString = updatedString + " x" + item["quantity"].ToString();
                         if (!isPos)
                         {
-                            updatedString = getInsertedString(updatedString, len, item["price"].ToString().PadLeft(12), 0);
+                            updatedString = getInsertedString(updatedString, len, item["price"].ToString().PadLeft(printRightpad), 0);
                         }
                         if (item["quantity"].ToObject<int>() > 1 && !isPos)
                             updatedString = updatedString + "\n" + "@ " + item["oprice"].ToString();
@@ -361,14 +356,12 @@ namespace solvonix
                         if (!isPos)
                         {
                             string totalPrice = " ";
-                            int leniof = 0;
                             if (item["tprice"].ToString() != "" && type != "split" && type != "ksplit")
                             {
-                                totalPrice = ("(" + item["tprice"] + ")").ToString() ;
-                                leniof = 12;
+                                totalPrice = "(" + item["tprice"] + ")" ;
 
                             }
-                            updatedString = getInsertedString(updatedString, len, totalPrice.PadLeft(12), 2);
+                            updatedString = getInsertedString(updatedString, len, totalPrice.PadLeft(printRightpad), 2);
                         }
                         if (!isPos && item["tprice"].ToString() != "" && type != "ksplit")
                         {
@@ -438,10 +431,7 @@ namespace solvonix
 
         public string getInsertedString(string str,int len,string leftStr , int indent=0)
         {
-            int diffLen = getPrintStringDiff(str);
-
-            string newStr = textWrap(str, len, leftStr, indent);
-            return newStr;
+            return textWrap(str, len, leftStr, indent);
         }
 
         public string getPaddedString(string str, int len)
@@ -488,7 +478,6 @@ namespace solvonix
                 {
                     for (int i = 0; i < option["subopt"]["options"].Count(); i++)
                     {
-                        int odisplySize = printSize;
                         JToken item = option["subopt"]["options"][i];
                         result += "\n" + "   ";
                         int itemQuantity = item["quantity"].ToObject<int>() * oquantity;
@@ -501,7 +490,7 @@ namespace solvonix
                             itemQuantity *= pquantity;
                         }
 
-                       result += formatItem(item, (odisplySize-3), itemQuantity, type);
+                       result += formatItem(item, printSize - 3, itemQuantity, type);
                     }
                 }
             }
@@ -520,7 +509,7 @@ namespace solvonix
             string result = "";
             try
             {
-                bool isKitchen = printerType == "KITCHEN" ? true : false;
+                bool isKitchen = printerType == "KITCHEN";
                 string updateHeader = header + RawPrinterHelper.escClear;
                 string updateStringDisplay = "";
                 string printFooter = "";
@@ -538,18 +527,17 @@ namespace solvonix
                 updateHeader = updateHeader + escClear() + fillLine("-", printSize + printRightpad) + "\n";
                 for (int i = 0; i < items.Count(); i++)
                 {
-                    int odisplaySize = printSize;
                     updateStringDisplay = updateStringDisplay + escClear();
 
                     if (isKitchen)
                     {
                         updateStringDisplay = updateStringDisplay + setReceiptSize();
                         updateStringDisplay += RawPrinterHelper.escEmpOn;
-                        updateStringDisplay += getPaddedString("x" + items[i]["quantity"].ToString() + " " +  items[i]["name"].ToString(), odisplaySize);
+                        updateStringDisplay += getPaddedString("x" + items[i]["quantity"].ToString() + " " +  items[i]["name"].ToString(), printSize);
                     }
                     if (!isKitchen)
                     {
-                        updateStringDisplay = updateStringDisplay + setReceiptSize() +formatItem(items[i], odisplaySize, 0, "");
+                        updateStringDisplay = updateStringDisplay + setReceiptSize() +formatItem(items[i], printSize, 0, "");
                     }
                         updateStringDisplay = updateStringDisplay + "\n";
                     JToken optionset = items[i]["optionset"];
@@ -587,11 +575,11 @@ namespace solvonix
                                 }
                                 if (options_item_quantity > 1)
                                 {
-                                    updateStringDisplay += getPaddedString(" " + options_item["name"].ToString() + " x" + options_item_quantity.ToString(), odisplaySize);
+                                    updateStringDisplay += getPaddedString(" " + options_item["name"].ToString() + " x" + options_item_quantity.ToString(), printSize);
                                 }
                                 else
                                 {
-                                    updateStringDisplay += getPaddedString(" " + options_item["name"].ToString() , odisplaySize);
+                                    updateStringDisplay += getPaddedString(" " + options_item["name"].ToString() , printSize);
 
                                 }
 
@@ -600,7 +588,7 @@ namespace solvonix
                             else
                             {
                                 updateStringDisplay = updateStringDisplay + escClear() +setReceiptSize();
-                                updateStringDisplay = updateStringDisplay + formatItem(options_item, odisplaySize, items[i]["quantity"].ToObject<int>() * options_item_quantity, "");
+                                updateStringDisplay = updateStringDisplay + formatItem(options_item, printSize, items[i]["quantity"].ToObject<int>() * options_item_quantity, "");
                                 updateStringDisplay = updateStringDisplay + formatSplit(options_item, items[i]["quantity"].ToObject<int>(), options_item_quantity, "split");
                             }
                             updateStringDisplay = updateStringDisplay + "\n";
@@ -636,7 +624,6 @@ namespace solvonix
                         for (int j = 0; j < order["taxes"].Count(); j++)
                         {
                             JToken options_item = order["taxes"][j];
-                            int taxSize = options_item["name"].ToString().Length;
                             printFooter = printFooter +(options_item["name"].ToString()  + " :").PadLeft(printSize) + options_item["tax"].ToString().PadLeft(printRightpad) + "\n";
                         }
                     }
@@ -957,7 +944,6 @@ namespace solvonix
         }
         private bool handlePartialPayment(string refNum,string parAmount,string edcType, string parIPAddress, string parPortNo)
         {
-            string result = "";
             try
             {
                 dlgPaymentSP30Void dlg = new dlgPaymentSP30Void();
@@ -1044,8 +1030,6 @@ namespace solvonix
         {
             try
             {
-                BatchRequest bizReq = new BatchRequest();
-                bizReq.TransType = 1;
                 waitForm.lblInfo.Text = "POSLink Is Processing, Please Wait";
                 PosLink poslink = new PosLink();
                 CommSetting cs = new CommSetting();
@@ -1102,25 +1086,7 @@ namespace solvonix
 
                     if (prs != null && prs.ResultCode != null)
                     {
-                        string ResultCode = prs.ResultCode;
-                        string ResultTxt = prs.ResultTxt;
-                        string RefNum1 = prs.RefNum;
-                        string RawResponse = prs.RawResponse;
-                        string AvsResponse = prs.AvsResponse;
-                        string CvResponse = prs.CvResponse;
-                        string Timestamp = prs.Timestamp;
-                        string HostCode = prs.HostCode;
-                        string RequestedAmount = prs.RequestedAmount;
-                        string ApprovedAmount = prs.ApprovedAmount;
-                        string RemainingBalance = prs.RemainingBalance;
-                        string ExtraBalance = prs.ExtraBalance;
-                        string HostResponse = prs.HostResponse;
-                        string BogusAccountNum = prs.BogusAccountNum;
-                        string CardType = prs.CardType;
-                        string Message = prs.Message;
-                        string ExtData = prs.ExtData;
-                        string AuthCode = prs.AuthCode;
-                        if (ResultCode == "000000")
+                        if (prs.ResultCode == "000000")
                         {
                             CCResult = approvedResult(prs, -0.01M);
 
@@ -1296,7 +1262,6 @@ namespace solvonix
             try
             {
                 parTotal = (Convert.ToDecimal(parTotal) * 0.01M).ToString("0.00", CultureInfo.InvariantCulture);
-                string printerSelected = parPrinterName;
 
                 string result = "";
                 result = RawPrinterHelper.escCenter + RawPrinterHelper.escBigCharOn + "Batch Report \n";
@@ -1317,16 +1282,16 @@ namespace solvonix
                 result += RawPrinterHelper.escCutPaperAfterFeed;
                 result += "\n\n\n";
 
-                RawPrinterHelper.PrintString(printerSelected, result);
-                var printExist = isPrinterOnline(printerSelected);
+                RawPrinterHelper.PrintString(parPrinterName, result);
+                var printExist = isPrinterOnline(parPrinterName);
                 if (printExist)
                 {
-                    writeMessageToFile("BATCH RESULT (" + printerSelected + "): " + parTotalRecords +", BATCH TOTAL: " + parTotal );
+                    writeMessageToFile("BATCH RESULT (" + parPrinterName + "): " + parTotalRecords +", BATCH TOTAL: " + parTotal );
                 }
             }
             catch (Exception e)
             {
-                System.Windows.Forms.MessageBox.Show("Batch Close (" + parPrinterName + "): " + e.Message.ToString());
+                System.Windows.Forms.MessageBox.Show("Batch Close (" + parPrinterName + "): " + e.Message);
             }
         }
 
@@ -1430,11 +1395,11 @@ namespace solvonix
                 else if (printerType != "KITCHEN")
                 {
 _form.setSelforderSize(receiptSize);
-                    bool printStatus = _form.PrintReceipts(val, printerName, printerType, isAdmin);
+                    _form.PrintReceipts(val, printerName, printerType, isAdmin);
                 }
                 else
                 {
-                    bool printStatus = _form.PrintKitchen(val, printerName, printerType);
+                    _form.PrintKitchen(val, printerName, printerType);
 
                 }
             }
@@ -1475,7 +1440,7 @@ _form.setSelforderSize(receiptSize);
             {
                 _form.setPrintSize(brand);
                 _form.setKitchenSize(kitchenSize);
-                bool printStatus = _form.PrintKitchenOrders(val, printerName, "KITCHEN");
+                _form.PrintKitchenOrders(val, printerName, "KITCHEN");
             }
             public void saveFile(string filename, string content)
             {

@@ -12,10 +12,6 @@ namespace CefSharp
         public int RemoteDebuggingPort { get; set; }
     }
 
-    public class BrowserSettings
-    {
-    }
-
     public static class Cef
     {
         public static void EnableHighDPISupport()

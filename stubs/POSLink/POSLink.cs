@@ -62,20 +62,10 @@ namespace POSLink
         public string ResultCode;
         public string ResultTxt;
         public string RefNum;
-        public string RawResponse;
-        public string AvsResponse;
-        public string CvResponse;
-        public string Timestamp;
-        public string HostCode;
-        public string RequestedAmount;
         public string ApprovedAmount;
-        public string RemainingBalance;
-        public string ExtraBalance;
-        public string HostResponse;
         public string BogusAccountNum;
         public string CardType;
         public string Message;
-        public string ExtData;
         public string AuthCode;
     }
 
@@ -168,24 +158,24 @@ namespace POSLink
         private static PaymentResponse Pay(string tender, long cents)
         {
             long approved = CardBalance == null ? cents : Math.Min(cents, (long)(CardBalance.Value * 100));
-            if (approved <= 0) return Decline("DECLINE", cents);
+            if (approved <= 0) return Decline("DECLINE");
             if (CardBalance != null) CardBalance -= approved / 100m;
-            return Keep(Approve(cents, approved), tender, approved);
+            return Keep(Approve(approved), tender, approved);
         }
 
         private static PaymentResponse Refund(string tender, long cents)
         {
             if (CardBalance != null) CardBalance += cents / 100m;
-            return Keep(Approve(cents, cents), tender, -cents);
+            return Keep(Approve(cents), tender, -cents);
         }
 
         private static PaymentResponse Void(string refNum)
         {
             Sale sale = batch.Find(s => s.RefNum == refNum);
-            if (sale == null) return Decline("ORIGINAL TRANSACTION NOT FOUND", 0);
+            if (sale == null) return Decline("ORIGINAL TRANSACTION NOT FOUND");
             batch.Remove(sale);
             if (CardBalance != null) CardBalance += sale.Cents / 100m;
-            return Approve(Math.Abs(sale.Cents), Math.Abs(sale.Cents));
+            return Approve(Math.Abs(sale.Cents));
         }
 
         private static PaymentResponse Keep(PaymentResponse response, string tender, long cents)
@@ -194,7 +184,7 @@ namespace POSLink
             return response;
         }
 
-        private static PaymentResponse Approve(long requested, long approved)
+        private static PaymentResponse Approve(long approved)
         {
             return new PaymentResponse
             {
@@ -205,15 +195,13 @@ namespace POSLink
                 AuthCode = random.Next(1000000).ToString("000000"),
                 CardType = CardType,
                 BogusAccountNum = CardNumber.Substring(CardNumber.Length - 4),
-                RequestedAmount = requested.ToString(),
-                ApprovedAmount = approved.ToString(),
-                Timestamp = DateTime.Now.ToString("yyyyMMddHHmmss")
+                ApprovedAmount = approved.ToString()
             };
         }
 
-        private static PaymentResponse Decline(string text, long requested)
+        private static PaymentResponse Decline(string text)
         {
-            return new PaymentResponse { ResultCode = Declined, ResultTxt = text, Message = text, RequestedAmount = requested.ToString(), ApprovedAmount = "0" };
+            return new PaymentResponse { ResultCode = Declined, ResultTxt = text, Message = text, ApprovedAmount = "0" };
         }
 
         private static BatchResponse CloseBatch()

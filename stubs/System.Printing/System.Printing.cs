@@ -36,24 +36,5 @@ namespace System.Printing
         }
 
         public bool IsOffline => !File.Exists(path);
-
-        // Busy while another writer holds the printer's file.
-        public bool IsBusy
-        {
-            get
-            {
-                try
-                {
-                    using (File.Open(path, FileMode.Open, FileAccess.Write, FileShare.None))
-                    {
-                        return false;
-                    }
-                }
-                catch (IOException)
-                {
-                    return true;
-                }
-            }
-        }
     }
 }
